@@ -1,0 +1,7 @@
+namespace Framework.Model
+{
+    public interface IEntity
+    {
+        int? Id { get; set; }
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace Framework.Model
+{
+    [Serializable]
+    public abstract class Entity_Root:IEntity
+    {
+
+        public int? Id { get; set;}
+    }
+
+    [Serializable]
+    public abstract class Entity<T> : Entity_Root, IEqualityComparer<Entity<T>>
+    {
+
+
+        public override bool Equals(object obj)
+        {
+            if (obj == null)
+            {
+                return false;
+            }
+
+            T entity = (T)obj;
+            bool isEqual = true;
+            object oldObj, obj2;
+            foreach (var item in EntityProperties.GetPropertiesFromType(GetType()))
+            {
+                oldObj = item.GetValue(this, null);
+                obj2 = entity.GetType().GetProperty(item.Name).GetValue(entity, null);
+                isEqual = oldObj == obj2 || (oldObj != null ? oldObj.Equals(obj2): obj2.Equals(oldObj));
+
+                if (!isEqual)
+                {
+                    break;
+                }
+            }
+            return isEqual;
+        }
+
+
+        public override int GetHashCode()
+        {
+
+            return 1;
+
+        }
+
+        public bool Equals(Entity<T> r1, Entity<T> r2)
+        {
+
+            if (r1.Id != r2.Id)
+            {
+                return false;
+            }
+
+            return true;
+        }
+
+
+        public int GetHashCode(Entity<T> obj)
+        {
+            return obj.GetHashCode();
+        }
+    }
+}
