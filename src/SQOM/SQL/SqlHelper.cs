@@ -41,7 +41,7 @@ namespace Framework.SQL
             }
             else
             {
-                SqlConnection conn = new SqlConnection(connectionString + ";Asynchronous Processing=true");
+                SqlConnection conn = new SqlConnection(connectionString);
                 PrepareCommand(cmd, conn, null, cmdType, cmdText, commandParameters);
                 if (isAsync)
                 {

@@ -1100,7 +1100,7 @@ namespace Framework.SQL
 
         protected int ExecSP_Base(string spName, params SqlParameter[] sqlParameters)
         {
-            return SqlHelper.ExecuteNonQuery(connectionString, CommandType.StoredProcedure, spName, sqlParameters, timeout: null);
+            return SqlHelper.ExecuteNonQuery(connectionString, CommandType.StoredProcedure, spName, sqlParameters, commandTimeOut: null);
         }
 
         #endregion
