@@ -62,8 +62,7 @@ namespace SqlServerStandIn
                     Flush();
                 }
             }
-            catch (IOException) { }
-            catch (ObjectDisposedException) { }
+            catch (Exception) { } // 连接断开：会话结束
             finally
             {
                 Dispose();
@@ -182,22 +181,22 @@ namespace SqlServerStandIn
 
         private void Rpc(BinaryReader r)
         {
-            ushort nameLength = r.ReadUInt16();
-            string name = null;
-            if (nameLength == 0xFFFF)
-                r.ReadUInt16(); // ProcID 10: sp_executesql
-            else
-                name = Encoding.Unicode.GetString(r.ReadBytes(nameLength * 2));
-            r.ReadUInt16();
-            List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
-            while (r.BaseStream.Position < r.BaseStream.Length)
-            {
-                string parameterName = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
-                r.ReadByte();
-                parameters.Add(new KeyValuePair<string, object>(parameterName, ReadValue(r, ReadType(r))));
-            }
             Reply(true, () =>
             {
+                ushort nameLength = r.ReadUInt16();
+                string name = null;
+                if (nameLength == 0xFFFF)
+                    r.ReadUInt16(); // ProcID 10: sp_executesql
+                else
+                    name = Encoding.Unicode.GetString(r.ReadBytes(nameLength * 2));
+                r.ReadUInt16();
+                List<KeyValuePair<string, object>> parameters = new List<KeyValuePair<string, object>>();
+                while (r.BaseStream.Position < r.BaseStream.Length)
+                {
+                    string parameterName = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
+                    r.ReadByte();
+                    parameters.Add(new KeyValuePair<string, object>(parameterName, ReadValue(r, ReadType(r))));
+                }
                 Dictionary<string, object> args = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 if (name == null)
                 {

@@ -42,7 +42,7 @@ namespace SqlServerStandIn
                     c.Precision = m.Success ? byte.Parse(m.Groups[1].Value) : (byte)38;
                     c.Scale = m.Success ? (m.Groups[2].Success ? byte.Parse(m.Groups[2].Value) : (byte)0)
                         : (byte)present.Select(v => (decimal.GetBits(Convert.ToDecimal(v, CultureInfo.InvariantCulture))[3] >> 16) & 0xFF).DefaultIfEmpty(0).Max();
-                    c.Length = c.Precision <= 9 ? 5 : c.Precision <= 19 ? 9 : c.Precision <= 28 ? 13 : 17;
+                    c.Length = 17; // 客户端批量复制时总写 16 字节的数值
                     break;
                 case 0xE7:
                     c.Length = present.Any(v => Convert.ToString(v, CultureInfo.InvariantCulture).Length > 4000) ? 0xFFFF : 8000;
@@ -164,7 +164,7 @@ namespace SqlServerStandIn
                     w.Write((byte)(x < 0 ? 0 : 1));
                     byte[] magnitude = new byte[16];
                     Buffer.BlockCopy(bits, 0, magnitude, 0, 12);
-                    w.Write(magnitude, 0, c.Length - 1);
+                    w.Write(magnitude);
                     break;
             }
         }
@@ -189,6 +189,10 @@ namespace SqlServerStandIn
                     break;
                 case 0xA5: case 0xAD:
                     c.Length = r.ReadUInt16();
+                    break;
+                case 0x63: // NTEXT：长语句
+                    r.ReadInt32();
+                    r.ReadBytes(5);
                     break;
                 default:
                     throw new NotSupportedException("TDS type 0x" + c.Type.ToString("X2") + " is not supported by the stand-in.");
@@ -216,6 +220,11 @@ namespace SqlServerStandIn
                     data = r.ReadBytes(n);
                 }
                 return c.Type == 0xA5 || c.Type == 0xAD ? data : Encoding.Unicode.GetString(data);
+            }
+            if (c.Type == 0x63)
+            {
+                int n = r.ReadInt32();
+                return n == -1 ? DBNull.Value : Encoding.Unicode.GetString(r.ReadBytes(n));
             }
             byte length = r.ReadByte();
             if (length == 0) return DBNull.Value;
