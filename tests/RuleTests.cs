@@ -80,7 +80,8 @@ namespace Framework.Tests
             dal.Add(Enumerable.Range(0, 50).Select(i => new Item { Id = 100 + i, Name = "batch" + i, Qty = i }).ToList(), false);
             dal.Add(Enumerable.Range(0, 51).Select(i => new Item { Id = 200 + i, Name = "bulk" + i, Qty = i }).ToList(), false);
             dal.Add(Enumerable.Range(0, 50).Select(i => new Item { Name = "batch" + i }).ToList());
-            dal.Add(Enumerable.Range(0, 51).Select(i => new Item { Name = "bulk" + i, Price = i / 4m }).ToList());
+            // bulk 复制每个实体的全部列，不只是第一个实体有值的列
+            dal.Add(Enumerable.Range(0, 51).Select(i => new Item { Name = "bulk" + i, Price = i == 0 ? null : i / 4m }).ToList());
             IList<Item> all = dal.FindAll();
             Assert.Equal(5 + 50 + 51 + 50 + 51, all.Count);
             Assert.Equal(Enumerable.Range(100, 50).Concat(Enumerable.Range(200, 51)), Ids(all.Skip(5).Take(101)));

@@ -197,6 +197,8 @@ namespace SqlServerStandIn
                     r.ReadByte();
                     parameters.Add(new KeyValuePair<string, object>(parameterName, ReadValue(r, ReadType(r))));
                 }
+                if (parameters.Count > 2100)
+                    throw new InvalidOperationException("The incoming request has too many parameters. The server supports a maximum of 2100 parameters.");
                 Dictionary<string, object> args = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 if (name == null)
                 {
