@@ -1,6 +1,5 @@
 // Stand-in for Microsoft SQL Server (which cannot run on these machines); not part of the library.
 // One client connection: reads TDS messages, runs their SQL on SQLite and answers with TDS tokens.
-using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
