@@ -313,14 +313,4 @@ namespace Framework.Tests
             Assert.Equal(5, dal.Count());
         }
     }
-
-    public static class QueryExtensions
-    {
-        /// <summary>加入 And 条件，返回同一个 Query</summary>
-        public static Query With(this Query query, params Criterion[] criteria)
-        {
-            query.AddAndCriterion(criteria.ToList());
-            return query;
-        }
-    }
 }

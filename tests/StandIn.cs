@@ -79,4 +79,14 @@ namespace Framework.Tests
         public IList<Item> FindBySql(string sql, params SqlParameter[] parameters) { return FindBySQL(sql, parameters); }
         public IList<Item> FindTop(Query query, int count) { return FindBy_Base(query, count, "Item"); }
     }
+
+    public static class QueryExtensions
+    {
+        /// <summary>加入 And 条件，返回同一个 Query</summary>
+        public static Query With(this Query query, params Criterion[] criteria)
+        {
+            query.AddAndCriterion(criteria.ToList());
+            return query;
+        }
+    }
 }

@@ -97,7 +97,7 @@ namespace SqlServerStandIn
         {
             byte[] data = reply.ToArray();
             byte packetId = 1;
-            for (int offset = 0; offset < data.Length || offset == 0; offset += 4088)
+            for (int offset = 0; ; offset += 4088) // 空应答也发一个包
             {
                 int length = Math.Min(4088, data.Length - offset);
                 bool last = offset + length >= data.Length;
