@@ -197,6 +197,10 @@ namespace Framework.Tests
 
             dal.Save(new Item { Flag = true }, new Query().With(new Criterion("Qty", 3, Criterion.CriteriaOperator.GreaterOrEqual)));
             Assert.Equal(new[] { 1, 3, 4, 5 }, Ids(dal.FindBy(new Query().With(new Criterion("Flag", true, Criterion.CriteriaOperator.Equal)))));
+            Query qtyTwo = new Query { QueryOperator = Query.Enum_QueryOperator.Or };
+            qtyTwo.AddOrCriterion(new Criterion("Qty", 2, Criterion.CriteriaOperator.Equal));
+            dal.Save(new Item { Name = "two" }, qtyTwo);
+            Assert.Equal(new[] { 2 }, Ids(dal.FindBy(new Query().With(new Criterion("Name", "two", Criterion.CriteriaOperator.Equal)))));
 
             dal.Save(new[] { new Item { Id = 1, Name = "one" }, new Item { Id = 4, Qty = 4 } });
             Assert.Equal("one", dal.FindBy(1).Name);
@@ -213,6 +217,10 @@ namespace Framework.Tests
             dal.Remove(2);
             dal.Remove(new Query().With(new Criterion("Qty", 3, Criterion.CriteriaOperator.GreaterOrEqual)));
             Assert.Equal(new[] { 1, 4 }, Ids(dal.FindAll()));
+            Query qtyOne = new Query { QueryOperator = Query.Enum_QueryOperator.Or };
+            qtyOne.AddOrCriterion(new Criterion("Qty", 1, Criterion.CriteriaOperator.Equal));
+            dal.Remove(qtyOne);
+            Assert.Equal(new[] { 4 }, Ids(dal.FindAll()));
             dal.Clear(false);
             Assert.Equal(0, dal.Count());
             dal = Seed();

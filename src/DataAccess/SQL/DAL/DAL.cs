@@ -716,7 +716,7 @@ namespace Framework.SQL
         private string GetRemoveSql(string tableName, Query query, out SqlParameter[] sqlParameters)
         {
             string queryStrAndSection = GetQuerySqlStr(query, out sqlParameters).ToString();
-            return ("delete from " + tableName + " where 1 = 1" + queryStrAndSection + "");
+            return ("delete from " + tableName + " where 1 " + (queryStrAndSection.Trim().ToLower().StartsWith("or") ? "!=" : "=") + " 1" + queryStrAndSection + "");//只有Or条件时以1 != 1起始，与查询一致
         }
         /// <summary>
         /// 构造更新字符串
@@ -802,7 +802,7 @@ namespace Framework.SQL
                     SqlParameter[] paramFrom;
                     StringBuilder queryStrAndSection = GetQuerySqlStr(query, out paramFrom);
                     paramTo.AddRange(paramFrom);
-                    columnsSql.Append(" where 1=1 ").Append(queryStrAndSection);
+                    columnsSql.Append(queryStrAndSection.ToString().Trim().ToLower().StartsWith("or") ? " where 1!=1 " : " where 1=1 ").Append(queryStrAndSection);
                 }
                 sqlParameters = paramTo.ToArray();
 
