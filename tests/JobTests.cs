@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Framework.Model;
 using Framework.SQL;
+using SqlServerStandIn;
 using Xunit;
 using static Framework.Tests.StandIn;
 
@@ -97,7 +99,17 @@ namespace Framework.Tests
             int total = 0;
             Assert.Equal(new[] { 2, 3 }, Ids(dal.FindAll(2, 2, ref total)));
             Assert.Equal(5, total);
-            Assert.Equal(5, dal.Count());
+            using (StandInServer other = new StandInServer()) // 另一个数据库上的仓储不改变这个仓储的连接
+            {
+                other.Start();
+                string otherDb = "Server=127.0.0.1," + other.Port + ";Database=other;User Id=sa;Password=any;Encrypt=false";
+                SqlHelper.ExecuteNonQuery(otherDb, CommandType.Text, "create table Item (id int identity(1,1) primary key, Name nvarchar(100), Qty int); insert into Item (Name, Qty) values ('other', 40)");
+                ItemDAL otherDal = new ItemDAL(connectionString: otherDb);
+                Assert.Equal(5, dal.Count());
+                Assert.Equal(11, dal.Sum(new Query(), "Qty"));
+                Assert.Equal(40, otherDal.Sum(new Query(), "Qty"));
+                File.Delete(other.File);
+            }
         }
 
         [Fact]

@@ -66,7 +66,7 @@ namespace Framework.Tests
     /// <summary>调用者的仓储：受保护的方法经由它调用</summary>
     public class ItemDAL : DAL<Item>
     {
-        public ItemDAL(string tableName = "Item", string viewName = null) : base(StandIn.ConnectionString, tableName, viewName) { }
+        public ItemDAL(string tableName = "Item", string viewName = null, string connectionString = null) : base(connectionString ?? StandIn.ConnectionString, tableName, viewName) { }
 
         public void SaveAsync(Item item) { Save_Base(item, "Item", isAsync: true); }
         public void Clear(bool useTruncate) { Remove_Base("Item", useTruncate); }

@@ -34,7 +34,7 @@ namespace Framework.SQL
                 this.viewName = viewName;
 
                 ConnectionStringClass.ConnectionString = connectionString;
-            DAL<T>.connectionString = connectionString;
+            this.connectionString = connectionString;
         }
         #endregion
        
@@ -43,7 +43,7 @@ namespace Framework.SQL
         /// <summary>
         /// 连接字符串
         /// </summary>
-        private static string connectionString { get { return ConnectionStringClass.ConnectionString; } set { ConnectionStringClass.ConnectionString = value; } }
+        private string connectionString;
 
         /// <summary>
         /// 读取类型
@@ -1531,7 +1531,7 @@ namespace Framework.SQL
             SqlParameter[] sqlParameters;
             StringBuilder sql = QueryTranslater(query, out sqlParameters);
             StringBuilder finalSql = GetSqlSumByQuery(viewName, sql.ToString(), propertyName);
-            object sum = SqlHelper.ExecuteScalar(ConnectionStringClass.ConnectionString, CommandType.Text, finalSql.ToString(), sqlParameters);
+            object sum = SqlHelper.ExecuteScalar(connectionString, CommandType.Text, finalSql.ToString(), sqlParameters);
             return Convert.IsDBNull(sum) ? 0 : ((int?)sum).GetValueOrDefault();
         }
 
