@@ -182,6 +182,8 @@ namespace Framework.Tests
             Assert.Equal(100, dal.Add(new Item { Id = 100, Name = "kept" }, false));
             Assert.Equal(new Item { Id = 6, Name = "fig", Qty = 6, Price = 6.5m, Made = new DateTime(2025, 6, 6, 12, 30, 0), Flag = true }, dal.FindBy(6));
             Assert.Equal("kept", dal.FindBy(100).Name);
+            dal.Remove(2);
+            Assert.Equal(2, dal.Add(new Item { Id = 2, Name = "back" }, false));
         }
 
         [Fact]
@@ -195,6 +197,9 @@ namespace Framework.Tests
             Assert.Equal(67, all.Count);
             Assert.Equal(new[] { "a1", "a2" }, all.Skip(5).Take(2).Select(i => i.Name));
             Assert.Equal(new Item { Id = 67, Name = "b59", Qty = 59, Price = 59.25m, Made = new DateTime(2020, 2, 29), Flag = false }, all[66]);
+            dal.Remove(2);
+            dal.Remove(3);
+            Assert.Equal(new[] { 3, 2 }, dal.AddBatch(new List<Item> { new Item { Id = 3, Name = "c" }, new Item { Id = 2, Name = "b" } }, false));
         }
 
         [Fact]

@@ -76,6 +76,7 @@ namespace Framework.Tests
         public int AddBySP(Item item, string spName) { return Add_Base(item, spName, CommandType.StoredProcedure); }
         public void SaveBySP(Item item, string spName) { Save_Base(item, spName, CommandType.StoredProcedure); }
         public void RemoveBySP(int id, string spName) { Remove_Base(id, spName, CommandType.StoredProcedure); }
+        public List<int> AddBatch(List<Item> items, bool ignoreId) { return Add_Base(items, "Item", ignoreId); }
         public IList<Item> FindBySql(string sql, params SqlParameter[] parameters) { return FindBySQL(sql, parameters); }
         public IList<Item> FindTop(Query query, int count) { return FindBy_Base(query, count, "Item"); }
     }

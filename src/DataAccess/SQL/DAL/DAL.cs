@@ -912,7 +912,7 @@ namespace Framework.SQL
                 sqlCol.Append(")");
                 valuesSql.Remove(valuesSql.Length - 1, 1);
                 valuesSql.Append(")");
-                sql.Append(sqlCol).Append(valuesSql).Append(";").Append("select ident_current('" + tableName + "');");
+                sql.Append(sqlCol).Append(valuesSql).Append(";").Append("select scope_identity();");
             }
             sqlParameters = paramList.ToArray();
             if (!isIdIgnore)
@@ -1129,11 +1129,11 @@ namespace Framework.SQL
                 parametersToCopy.CopyTo(parameters, 0);
                 parameters[parametersToCopy.Length] = new SqlParameter("@RETURN_VALUE", "") { Direction = ParameterDirection.ReturnValue };
             }
-            SqlHelper.ExecuteNonQuery(connectionString, commandType, commandStr, parameters);
-            if (commandType != CommandType.StoredProcedure) //Id用表达式提前算好
-                id = Convert.ToInt32(SqlHelper.ExecuteScalar(connectionString, CommandType.Text, "select  IDENT_CURRENT('" + tableOrStoredProcedureName + "')"));
+            if (commandType != CommandType.StoredProcedure) //Id在插入的同一批次中取得，不受其他会话的插入影响
+                id = Convert.ToInt32(SqlHelper.ExecuteScalar(connectionString, CommandType.Text, commandStr + ";select scope_identity()", parameters));
             else
             {
+                SqlHelper.ExecuteNonQuery(connectionString, commandType, commandStr, parameters);
                 id = Convert.ToInt32(parameters[parameters.Length - 1].Value);
             }
             return id;
