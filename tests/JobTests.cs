@@ -190,12 +190,13 @@ namespace Framework.Tests
         public void J10_AddMany()
         {
             ItemDAL dal = Seed();
-            dal.Add(new List<Item> { new Item { Name = "a1", Qty = 10 }, new Item { Name = "a2", Qty = 11 } });
+            dal.Add(new List<Item> { new Item { Name = "a1" }, new Item { Name = "a2", Qty = 11 } });
             List<Item> bulk = Enumerable.Range(0, 60).Select(i => new Item { Name = "b" + i, Qty = i, Price = i + 0.25m, Made = new DateTime(2020, 1, 1).AddDays(i), Flag = i % 2 == 0 }).ToList();
             dal.Add(bulk);
             IList<Item> all = dal.FindAll();
             Assert.Equal(67, all.Count);
             Assert.Equal(new[] { "a1", "a2" }, all.Skip(5).Take(2).Select(i => i.Name));
+            Assert.Equal(new int?[] { null, 11 }, all.Skip(5).Take(2).Select(i => i.Qty));
             Assert.Equal(new Item { Id = 67, Name = "b59", Qty = 59, Price = 59.25m, Made = new DateTime(2020, 2, 29), Flag = false }, all[66]);
             dal.Remove(2);
             dal.Remove(3);

@@ -1166,7 +1166,7 @@ namespace Framework.SQL
                 SqlParameter[] param;
                 List<T> currentEntities = new List<T>();
                 int totalCount = 0;
-                List<PropertyInfo> validProrperties = GetValuableProperties(entities[0], isIdIgnore);
+                List<PropertyInfo> validProrperties = entities.SelectMany(entity => GetValuableProperties(entity, isIdIgnore)).Distinct().ToList();//任一实体有值的属性
                 int perCount = DAL<T>.maxParameters / validProrperties.Count;
                 while (totalCount < entities.Count)
                 {
