@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Framework.Model;
 using Xunit;
@@ -101,11 +103,16 @@ namespace Framework.Tests
             {
                 item.Name = "O'Brien " + item.Id;
                 item.Qty = item.Qty * 2;
+                item.Price = item.Id + 0.25m;
+                item.Made = new DateTime(2020, 1, 2, 3, 4, 5);
+                item.Flag = item.Id % 2 == 0;
             }
-            dal.Save(items);
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // 字面量与区域设置无关
+            try { dal.Save(items); } finally { CultureInfo.CurrentCulture = culture; }
             IList<Item> saved = dal.FindAll();
             Assert.Equal(1100, saved.Count);
-            Assert.All(saved, item => Assert.Equal(new Item { Id = item.Id, Name = "O'Brien " + item.Id, Qty = (item.Id - 1) * 2 }, item));
+            Assert.All(saved, item => Assert.Equal(new Item { Id = item.Id, Name = "O'Brien " + item.Id, Qty = (item.Id - 1) * 2, Price = item.Id + 0.25m, Made = new DateTime(2020, 1, 2, 3, 4, 5), Flag = item.Id % 2 == 0 }, item));
         }
     }
 }

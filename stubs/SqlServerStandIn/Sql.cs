@@ -44,6 +44,8 @@ namespace SqlServerStandIn
             string s = statement.Trim();
             if (Regex.IsMatch(s, @"^set\s", I)) return null;
             s = Regex.Replace(s, @"\bwith\s*\(\s*(nolock|readpast)\s*\)", "", I);
+            Match m = Regex.Match(Regex.Replace(s, "'[^']*'", "''"), @"\b(true|false)\b", I); // T-SQL 没有布尔字面量，SQLite 有
+            if (m.Success) throw new InvalidOperationException("Invalid column name '" + m.Value + "'.");
             s = Regex.Replace(s, @"'%'\s*\+\s*@", "'%'||@");
             s = Regex.Replace(s, @"(@\w+)\s*\+\s*'%'", "$1||'%'");
             s = Regex.Replace(s, @"\bident_current\s*\(\s*'([^']*)'\s*\)", "(select seq from sqlite_sequence where name = '$1' collate nocase)", I);
@@ -51,7 +53,7 @@ namespace SqlServerStandIn
             s = Regex.Replace(s, @"\bnewid\s*\(\s*\)", "random()", I);
             s = Regex.Replace(s, @"\[sys\]\.\[databases\]|\bsys\.databases\b", "pragma_database_list", I);
             s = Regex.Replace(s, @"\bint\s+identity\s*\(\s*\d+\s*,\s*\d+\s*\)\s+primary\s+key", "integer primary key autoincrement", I);
-            Match m = Regex.Match(s, @"^truncate\s+table\s+(.+)$", I);
+            m = Regex.Match(s, @"^truncate\s+table\s+(.+)$", I);
             if (m.Success)
                 return "delete from " + m.Groups[1].Value + "; delete from sqlite_sequence where name = '" + BareName(m.Groups[1].Value) + "' collate nocase";
             m = Regex.Match(s, @"^select\s+top\s+(\d+)\s+(.*)$", I);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Reflection;
 using Framework.Model;
 
@@ -770,7 +771,7 @@ namespace Framework.SQL
                                 {
                                     suffix = "";
                                 }
-                                string literal = val.ToString();
+                                string literal = val is bool ? ((bool)val ? "1" : "0") : val is DateTime ? ((DateTime)val).ToString("yyyy-MM-dd'T'HH:mm:ss.fff", CultureInfo.InvariantCulture) : Convert.ToString(val, CultureInfo.InvariantCulture);//与区域设置无关的T-SQL字面量
                                 if (suffix == "'")
                                     literal = literal.Replace("'", "''");
                                 columnsSql.Append(TranslateToDBColumn(column.Name) + "=" + suffix + literal + suffix);
