@@ -224,8 +224,9 @@ namespace Framework.Tests
             Assert.Equal("one", dal.FindBy(1).Name);
             Assert.Equal(4, dal.FindBy(4).Qty);
 
-            dal.Save(new[] { new Item { Price = 9m } }, new Query().With(new Criterion("Qty", 4, Criterion.CriteriaOperator.GreaterOrEqual)));
+            dal.Save(new[] { new Item { Price = 9m }, new Item { Flag = false } }, new Query().With(new Criterion("Qty", 4, Criterion.CriteriaOperator.GreaterOrEqual)));
             Assert.Equal(new decimal?[] { 1.50m, 3.10m, null, 9m, 9m }, dal.FindAll().Select(i => i.Price));
+            Assert.Equal(new bool?[] { true, false, true, false, false }, dal.FindAll().Select(i => i.Flag));
         }
 
         [Fact]

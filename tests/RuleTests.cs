@@ -42,6 +42,7 @@ namespace Framework.Tests
             // 空值条件被忽略；同一列上的两个条件各用各的参数
             Assert.Equal(new[] { 1, 2, 3, 4, 5 }, Where(dal, new Criterion("Name", "", Op.Equal), new Criterion("Qty", null, Op.Equal)));
             Assert.Equal(new[] { 2, 3 }, Where(dal, new Criterion("Qty", 2, Op.GreaterOrEqual), new Criterion("Qty", 3, Op.LessOrEqual)));
+            Assert.Equal(new[] { 2, 3 }, Where(dal, new Criterion("Qty", new[] { 1, 2, 3 }, Op.In), new Criterion("qty", new Range<int>(5, 2), Op.Between)));
         }
 
         [Fact]

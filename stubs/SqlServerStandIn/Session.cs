@@ -201,7 +201,12 @@ namespace SqlServerStandIn
                 Dictionary<string, object> args = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 if (name == null)
                 {
-                    foreach (KeyValuePair<string, object> p in parameters.Skip(2)) args[p.Key] = p.Value;
+                    foreach (KeyValuePair<string, object> p in parameters.Skip(2))
+                    {
+                        if (args.ContainsKey(p.Key)) // SQL Server 拒绝重复声明的参数
+                            throw new InvalidOperationException("The variable name '" + p.Key + "' has already been declared. Variable names must be unique within a query batch or stored procedure.");
+                        args[p.Key] = p.Value;
+                    }
                     return Run(Sql.Split((string)parameters[0].Value), args, 0xFF);
                 }
                 if (!server.Procedures.TryGetValue(Sql.BareName(name), out Procedure procedure))

@@ -78,7 +78,7 @@ namespace Framework.SQL
         private StringBuilder GetCriterionSql(string propertyNameInDB, Criterion.CriteriaOperator criteriaOperator, object value, ref List<SqlParameter> sqlParameters)
         {
             string paramName = propertyNameInDB;
-            while (sqlParameters.Exists(param => param.ParameterName == "@" + paramName))
+            while (sqlParameters.Exists(param => param.ParameterName.StartsWith("@" + paramName, StringComparison.OrdinalIgnoreCase)))//in和between的参数名带序号
             {
                 int suffix = random.Next(100);
                 paramName = propertyNameInDB + suffix;//加后缀 save时，会解决这个重名的问题
@@ -1387,7 +1387,7 @@ namespace Framework.SQL
                     queryParamsInNeed = true;
                 }
                 totalStrCmd.Append(GetSaveSQL(entity, tableName, out sqlParameters, query, queryParamsInNeed) + ";");
-                totalParams.AddRange(sqlParameters);
+                totalParams.AddRange(sqlParameters.Where(p => !totalParams.Exists(t => t.ParameterName == p.ParameterName && Equals(t.Value, p.Value))));//同一查询的条件参数只声明一次
             }
             if (totalStrCmd.Length > 0)
                 SqlHelper.ExecuteNonQuery(connectionString, CommandType.Text, totalStrCmd.ToString(), totalParams.ToArray(), isAsync, timeout);
