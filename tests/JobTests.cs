@@ -201,6 +201,8 @@ namespace Framework.Tests
             dal.Remove(2);
             dal.Remove(3);
             Assert.Equal(new[] { 3, 2 }, dal.AddBatch(new List<Item> { new Item { Id = 3, Name = "c" }, new Item { Id = 2, Name = "b" } }, false));
+            List<Item> wide = Enumerable.Range(0, 420).Select(i => new Item { Name = "c" + i, Qty = i, Price = i, Made = new DateTime(2020, 1, 1), Flag = true }).ToList();
+            Assert.Equal(Enumerable.Range(68, 420), dal.AddBatch(wide, true)); // 2100 个参数：分成两批
         }
 
         [Fact]

@@ -658,7 +658,7 @@ namespace Framework.SQL
         private static Dictionary<string, ICollection<string>> schemaColumns = new Dictionary<string, ICollection<string>>();
         private static Hashtable BizNameAndPhisicalName = new Hashtable();
         private static int IdentityNumber = 0;
-        private static int maxParameters = 3000;
+        private static int maxParameters = 2098;//SQL Server 一次最多2100个参数，sp_executesql自身占两个
 
         /// <summary>
         /// 按表名或视图名查表名和视图名
