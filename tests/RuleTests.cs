@@ -34,6 +34,7 @@ namespace Framework.Tests
             Assert.Equal(new[] { 1, 3 }, Where(dal, new Criterion("Qty", new List<int> { 1, 3 }, Op.In)));
             Assert.Equal(new[] { 2, 5 }, Where(dal, new Criterion("Qty", new[] { 1, 3 }, Op.NotIn)));
             Assert.Empty(Where(dal, new Criterion("Qty", new List<int>(), Op.In)));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, Where(dal, new Criterion("Qty", new List<int>(), Op.NotIn)));
             Assert.Equal(new[] { 2, 3 }, Where(dal, new Criterion("Qty", new Range<int>(3, 2), Op.Between)));
             Assert.Equal(new[] { 4 }, Where(dal, new Criterion("Qty", true, Op.EqualNull)));
             Assert.Equal(new[] { 1, 2, 3, 5 }, Where(dal, new Criterion("Qty", false, Op.EqualNull)));

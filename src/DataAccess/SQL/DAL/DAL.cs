@@ -162,7 +162,7 @@ namespace Framework.SQL
                         }
                         else
                         {
-                            sqlStr = new StringBuilder(" 1 = 2 ");
+                            sqlStr = new StringBuilder(criteriaOperator == Criterion.CriteriaOperator.NotIn ? " 1 = 1 " : " 1 = 2 ");//空列表：not in 全部满足，in 全不满足
                         }
                         break;
                     default:
