@@ -82,6 +82,9 @@ namespace Framework.Tests
             changed.AddOrCriterion(new Criterion("Qty", 42, Criterion.CriteriaOperator.Equal));
             changed.AddOrCriterion(new Criterion("Name", "later", Criterion.CriteriaOperator.Equal));
             Assert.Equal(new[] { 1, 4, 5 }, Ids(dal.FindBy(changed)));
+            string onePooled = ConnectionString + ";Max Pool Size=1;Connect Timeout=5"; // 失败的异步语句也归还连接
+            SqlHelper.ExecuteNonQuery(onePooled, CommandType.Text, "update Nowhere set x = 1", isAsync: true);
+            Assert.Equal(5, SqlHelper.ExecuteScalar(onePooled, CommandType.Text, "select count(1) from Item"));
         }
 
         [Fact]

@@ -60,11 +60,17 @@ namespace Framework.SQL
         {
             using (SqlCommand finish = callBack.AsyncState as SqlCommand)
             {
-                if (finish.Connection.State == ConnectionState.Open)
+                try
                 {
-                    finish.EndExecuteNonQuery(callBack);
+                    if (finish.Connection.State == ConnectionState.Open)
+                    {
+                        finish.EndExecuteNonQuery(callBack);
+                    }
                 }
-                finish.Connection.Close();
+                finally
+                {
+                    finish.Connection.Close();
+                }
             }
         }
 
