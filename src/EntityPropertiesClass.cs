@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 
 using Framework;
 
@@ -16,7 +17,7 @@ namespace Framework
 
     public abstract class EntityProperties
     {
-        private static Dictionary<Type, PropertyInfo[]> entityProperties = new Dictionary<Type, PropertyInfo[]>();
+        private static ConcurrentDictionary<Type, PropertyInfo[]> entityProperties = new ConcurrentDictionary<Type, PropertyInfo[]>();//多线程同时填充缓存
 
         public static PropertyInfo[] GetPropertiesFromType(Type entityType)
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Text;
 using System.Data;
@@ -655,7 +656,7 @@ namespace Framework.SQL
         }
         #region 字段
 
-        private static Dictionary<string, ICollection<string>> schemaColumns = new Dictionary<string, ICollection<string>>();
+        private static ConcurrentDictionary<string, ICollection<string>> schemaColumns = new ConcurrentDictionary<string, ICollection<string>>();//多线程同时填充缓存
         private static Hashtable BizNameAndPhisicalName = new Hashtable();
         private static int IdentityNumber = 0;
         private static int maxParameters = 2098;//SQL Server 一次最多2100个参数，sp_executesql自身占两个
