@@ -325,6 +325,7 @@ namespace Framework.Tests
             Assert.True(a.Equals(b));
             Assert.False(a.Equals(c));
             Assert.False(a.Equals(null));
+            Assert.False(a.Equals(new Gadget { Id = 1 }));
             Assert.True(a.Equals(a, c));
             Assert.False(a.Equals(a, new Item { Id = 2, Name = "x", Qty = 2 }));
             Assert.Equal(new[] { a, c }, new[] { a, b, c }.Distinct(new Compare<Item>((x, y) => x.Name == y.Name)));

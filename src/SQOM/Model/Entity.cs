@@ -18,7 +18,7 @@ namespace Framework.Model
 
         public override bool Equals(object obj)
         {
-            if (obj == null)
+            if (!(obj is T))//null 或其他类型
             {
                 return false;
             }
