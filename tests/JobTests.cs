@@ -102,6 +102,8 @@ namespace Framework.Tests
             int total = 0;
             Assert.Equal(new[] { 2, 3 }, Ids(dal.FindAll(2, 2, ref total)));
             Assert.Equal(5, total);
+            Assert.Equal(new[] { "banana", "cherry" }, dal.FindAll(3, 2, ref total, "Name", distinct: true).Select(i => i.Name));
+            Assert.Equal(4, total);
             using (StandInServer other = new StandInServer()) // 另一个数据库上的仓储不改变这个仓储的连接
             {
                 other.Start();

@@ -46,6 +46,9 @@ namespace SqlServerStandIn
             s = Regex.Replace(s, @"\bwith\s*\(\s*(nolock|readpast)\s*\)", "", I);
             Match m = Regex.Match(Regex.Replace(s, "'[^']*'", "''"), @"\b(true|false)\b", I); // T-SQL 没有布尔字面量，SQLite 有
             if (m.Success) throw new InvalidOperationException("Invalid column name '" + m.Value + "'.");
+            m = Regex.Match(s, @"^select\s+distinct\s+(?<cols>[^()]+?)\s+from\s+[^()]+?\s+order\s+by\s+(?<order>[^()]+)$", I);
+            if (m.Success && m.Groups["order"].Value.Split(',').Select(o => o.Trim().Split(' ')[0]).Except(m.Groups["cols"].Value.Split(',').Select(c => c.Trim()), StringComparer.OrdinalIgnoreCase).Any())
+                throw new InvalidOperationException("ORDER BY items must appear in the select list if SELECT DISTINCT is specified.");
             s = Regex.Replace(s, @"'%'\s*\+\s*@", "'%'||@");
             s = Regex.Replace(s, @"(@\w+)\s*\+\s*'%'", "$1||'%'");
             s = Regex.Replace(s, @"\bident_current\s*\(\s*'([^']*)'\s*\)", "(select seq from sqlite_sequence where name = '$1' collate nocase)", I);

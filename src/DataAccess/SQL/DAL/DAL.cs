@@ -473,7 +473,10 @@ namespace Framework.SQL
             StringBuilder sql = new StringBuilder();
             string distinctKeyWord = distinct ? "distinct " : "";
             if (distinct)
+            {
+                orderBy = columnsSql.ToString();//distinct时按所选列排序
                 sql.Append("select count(1) from (select distinct " + columnsSql + " from " + tableName + ") as selectDistinctCount;");
+            }
             else
                 sql.Append("select count(1) from " + tableName + ";");
             sql.Append("select " + distinctKeyWord + columnsSql + " from " + tableName + " order by " + orderBy + ";");
@@ -492,7 +495,10 @@ namespace Framework.SQL
             StringBuilder sql = new StringBuilder();
             string distinctKeyWord = distinct ? "distinct " : "";
             if (distinct)
+            {
+                orderBy = columnsSql.ToString();//distinct时按所选列排序
                 sql.Append("select count(1) from (select distinct " + columnsSql + " from " + tableName + ") as selectDistinctCount;");
+            }
             else
                 sql.Append("select count(1) from " + tableName + ";");
             sql.Append("select " + distinctKeyWord + columnsSql + " from (select row_number() over(order by " + orderBy + ") as rownum," + columnsSql + " from " + tableName + " ) as a where rownum between "
