@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using Framework.Model;
@@ -113,7 +112,7 @@ namespace Framework.Tests
                 Assert.Equal(5, dal.Count());
                 Assert.Equal(11, dal.Sum(new Query(), "Qty"));
                 Assert.Equal(40, otherDal.Sum(new Query(), "Qty"));
-                File.Delete(other.File);
+                DeleteFiles(other);
             }
         }
 

@@ -25,8 +25,14 @@ namespace Framework.Tests
         {
             StandInServer standIn = new StandInServer();
             standIn.Start();
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => { standIn.Stop(); File.Delete(standIn.File); };
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => { standIn.Stop(); DeleteFiles(standIn); };
             return standIn;
+        }
+
+        /// <summary>删除替身的 SQLite 文件及其 -wal、-shm 文件</summary>
+        public static void DeleteFiles(StandInServer standIn)
+        {
+            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(standIn.File), Path.GetFileName(standIn.File) + "*")) File.Delete(file);
         }
 
         public static int Execute(string sql)

@@ -51,7 +51,6 @@ namespace SqlServerStandIn
                 throw new InvalidOperationException("ORDER BY items must appear in the select list if SELECT DISTINCT is specified.");
             s = Regex.Replace(s, @"'%'\s*\+\s*@", "'%'||@");
             s = Regex.Replace(s, @"(@\w+)\s*\+\s*'%'", "$1||'%'");
-            s = Regex.Replace(s, @"\bident_current\s*\(\s*'([^']*)'\s*\)", "(select seq from sqlite_sequence where name = '$1' collate nocase)", I);
             s = Regex.Replace(s, @"\bscope_identity\s*\(\s*\)", "last_insert_rowid()", I);
             s = Regex.Replace(s, @"\bnewid\s*\(\s*\)", "random()", I);
             s = Regex.Replace(s, @"\[sys\]\.\[databases\]|\bsys\.databases\b", "pragma_database_list", I);
