@@ -56,9 +56,10 @@ namespace Framework.SQL
         #region QueryTranslater Method
         #region 翻译基类
         /// <summary>
-        /// 计算机计算成数据查询
+        /// 把查询对象翻译成Sql条件
         /// </summary>
-        /// <param name="cpuResult"></param>
+        /// <param name="query"></param>
+        /// <param name="sqlParameters"></param>
         /// <returns></returns>
         protected StringBuilder QueryTranslater(Query query, out SqlParameter[] sqlParameters)
         {
