@@ -433,7 +433,7 @@ namespace Framework.SQL
         /// </summary>
         /// <param name="columns"></param>
         /// <returns></returns>
-        private StringBuilder GetColnumsSqlStrPart(string viewName, IEnumerable<string> propertyNames = null)
+        private StringBuilder GetColumnsSqlStrPart(string viewName, IEnumerable<string> propertyNames = null)
         {
             StringBuilder columnsSql = new StringBuilder("");
             if (propertyNames != null)
@@ -469,7 +469,7 @@ namespace Framework.SQL
         /// <returns></returns>
         private StringBuilder GetSqlFindAll(string tableName, IEnumerable<string> propertyNames = null, string orderBy = "id asc", bool distinct = false)
         {
-            StringBuilder columnsSql = GetColnumsSqlStrPart(tableName, propertyNames);
+            StringBuilder columnsSql = GetColumnsSqlStrPart(tableName, propertyNames);
             tableName = GetTableNameWithReadType(tableName);
             StringBuilder sql = new StringBuilder();
             string distinctKeyWord = distinct ? "distinct " : "";
@@ -490,7 +490,7 @@ namespace Framework.SQL
         /// <returns></returns>
         private StringBuilder GetSqlFindAll(string tableName, int index, int count, IEnumerable<string> propertyNames = null, string orderBy = "id asc", bool distinct = false)
         {
-            StringBuilder columnsSql = GetColnumsSqlStrPart(tableName, propertyNames); //构造列活动模块
+            StringBuilder columnsSql = GetColumnsSqlStrPart(tableName, propertyNames); //构造列活动模块
             tableName = GetTableNameWithReadType(tableName);
 
             StringBuilder sql = new StringBuilder();
@@ -515,7 +515,7 @@ namespace Framework.SQL
         /// <returns></returns>
         private StringBuilder GetSqlFindById(string tableName, int id, IEnumerable<string> propertyNames = null)
         {
-            StringBuilder columnsSql = GetColnumsSqlStrPart(tableName, propertyNames);
+            StringBuilder columnsSql = GetColumnsSqlStrPart(tableName, propertyNames);
             tableName = GetTableNameWithReadType(tableName);
             return new StringBuilder("select " + columnsSql + " from " + tableName + " where id = " + id);
         }
@@ -527,7 +527,7 @@ namespace Framework.SQL
         /// <returns></returns>
         private StringBuilder GetSqlFindByQuery(string tableName, string queryStr, IEnumerable<string> propertyNames = null, string orderBy = "", bool distinct = false)
         {
-            StringBuilder columnsSql = GetColnumsSqlStrPart(tableName, propertyNames);//构造列
+            StringBuilder columnsSql = GetColumnsSqlStrPart(tableName, propertyNames);//构造列
             tableName = GetTableNameWithReadType(tableName);
             string firstSectionOfWhereBaseExpression = " = "; //构造查询模板
             if (queryStr.Trim().ToLower().StartsWith("or"))
@@ -572,7 +572,7 @@ namespace Framework.SQL
         /// <returns></returns>
         private StringBuilder GetSqlSumByQuery(string tableName, string queryString, string propertyName)
         {
-            StringBuilder columnsSql = GetColnumsSqlStrPart(tableName, new string[] { propertyName });
+            StringBuilder columnsSql = GetColumnsSqlStrPart(tableName, new string[] { propertyName });
             tableName = GetTableNameWithReadType(tableName);
             string firstSectionOfWhereBaseExpression = " = "; //构造查询模板
             if (queryString.Trim().ToLower().StartsWith("or"))
@@ -596,7 +596,7 @@ namespace Framework.SQL
         /// <returns></returns>
         private StringBuilder GetSqlFindByQuery(string tableName, string queryStr, string orderby, int index, int count, IEnumerable<string> propertyNames = null, bool distinct = false)
         {
-            StringBuilder columnsSql = GetColnumsSqlStrPart(tableName, propertyNames);
+            StringBuilder columnsSql = GetColumnsSqlStrPart(tableName, propertyNames);
             tableName = GetTableNameWithReadType(tableName);
             string firstSectionOfWhereBaseExpression = " = "; //构造查询模板
             if (queryStr.Trim().ToLower().StartsWith("or"))
@@ -629,7 +629,7 @@ namespace Framework.SQL
         /// <returns></returns>
         private StringBuilder GetSqlFindByQuery(string tableName, string queryStr, string orderby, int count, IEnumerable<string> propertyNames = null)
         {
-            StringBuilder columnsSql = GetColnumsSqlStrPart(tableName, propertyNames);
+            StringBuilder columnsSql = GetColumnsSqlStrPart(tableName, propertyNames);
 
             tableName = GetTableNameWithReadType(tableName);
             string firstSectionOfWhereBaseExpression = " = "; //构造查询模板
