@@ -534,10 +534,10 @@ namespace Framework.SQL
             {
                 firstSectionOfWhereBaseExpression = " != ";
             }
-            string DistinctKeyWord = "";
+            string distinctKeyWord = "";
             if (distinct)
             {
-                DistinctKeyWord = "distinct ";
+                distinctKeyWord = "distinct ";
                 if (!string.IsNullOrEmpty(orderBy))
                 {
                     orderBy = columnsSql.ToString();
@@ -558,7 +558,7 @@ namespace Framework.SQL
             }
             if (!string.IsNullOrEmpty(orderBy))
                 orderBy = " order by " + orderBy;
-            sql.Append("select " + DistinctKeyWord + columnsSql + " from " + tableName + " where 1 " +
+            sql.Append("select " + distinctKeyWord + columnsSql + " from " + tableName + " where 1 " +
                         firstSectionOfWhereBaseExpression +
                         " 1" + queryStr + orderBy + ";");
             return sql;
@@ -1175,8 +1175,8 @@ namespace Framework.SQL
                 SqlParameter[] param;
                 List<T> currentEntities = new List<T>();
                 int totalCount = 0;
-                List<PropertyInfo> validProrperties = entities.SelectMany(entity => GetValuableProperties(entity, isIdIgnore)).Distinct().ToList();//任一实体有值的属性
-                int perCount = DAL<T>.maxParameters / validProrperties.Count;
+                List<PropertyInfo> validProperties = entities.SelectMany(entity => GetValuableProperties(entity, isIdIgnore)).Distinct().ToList();//任一实体有值的属性
+                int perCount = DAL<T>.maxParameters / validProperties.Count;
                 while (totalCount < entities.Count)
                 {
                     currentEntities.Clear();
@@ -1188,7 +1188,7 @@ namespace Framework.SQL
                     {
                         currentEntities = entities.GetRange(totalCount, entities.Count - totalCount);
                     }
-                    cmdStr = InsertFromEntity(currentEntities, out param, tableName, validProrperties, isIdIgnore).ToString();
+                    cmdStr = InsertFromEntity(currentEntities, out param, tableName, validProperties, isIdIgnore).ToString();
                     using (SqlDataReader r = SqlHelper.ExecuteReader(connectionString, CommandType.Text, cmdStr, null, param))
                     {
                         do
@@ -1256,7 +1256,7 @@ namespace Framework.SQL
         /// 获取entity表的数据表结构(属性与表列除大小写外仅有的一个别样符号之差)
         /// </summary>
         /// <param name="properties"></param>
-        /// <param name="talbeName"></param>
+        /// <param name="tableName"></param>
         /// <returns></returns>
         private DataTable GetTableSchema(List<PropertyInfo> properties, string tableName, out List<SqlBulkCopyColumnMapping> mappingCollections)
         {
@@ -1292,14 +1292,14 @@ namespace Framework.SQL
             }
             return dt;
         }
-        private Dictionary<string, string> GetColumnLowerNamesWithOriginalNamesFromTable(string talbeName)
+        private Dictionary<string, string> GetColumnLowerNamesWithOriginalNamesFromTable(string tableName)
         {
-            Dictionary<string, string> colLowerAndModifiedNames = new Dictionary<string, string>();
-            foreach (var name in GetColumnNameFromSchema(talbeName))
+            Dictionary<string, string> colLowerAndOriginalNames = new Dictionary<string, string>();
+            foreach (var name in GetColumnNameFromSchema(tableName))
             {
-                colLowerAndModifiedNames.Add(name.ToLower(), name);
+                colLowerAndOriginalNames.Add(name.ToLower(), name);
             }
-            return colLowerAndModifiedNames;
+            return colLowerAndOriginalNames;
         }
         protected void Remove_Base(int id, string tableOrStoredProcedureName, CommandType commandType = CommandType.Text)
         {
