@@ -25,12 +25,12 @@ namespace Framework.Model
 
             T entity = (T)obj;
             bool isEqual = true;
-            object oldObj, obj2;
+            object thisValue, entityValue;
             foreach (var item in EntityProperties.GetPropertiesFromType(GetType()))
             {
-                oldObj = item.GetValue(this, null);
-                obj2 = entity.GetType().GetProperty(item.Name).GetValue(entity, null);
-                isEqual = oldObj == obj2 || (oldObj != null ? oldObj.Equals(obj2): obj2.Equals(oldObj));
+                thisValue = item.GetValue(this, null);
+                entityValue = entity.GetType().GetProperty(item.Name).GetValue(entity, null);
+                isEqual = thisValue == entityValue || (thisValue != null ? thisValue.Equals(entityValue): entityValue.Equals(thisValue));
 
                 if (!isEqual)
                 {
