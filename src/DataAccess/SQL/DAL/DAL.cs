@@ -446,19 +446,8 @@ namespace Framework.SQL
             }
             else
             {
-
                 IEnumerable<string> columns = GetColumnNameFromSchema(viewName);
-                List<string> columnStrList = new List<string>();
-                foreach (var columnName in columns)
-                {
-                    columnStrList.Add(columnName);
-                }
-
-                string columnStr;
-                {
-                    columnStr = String.Join<string>(",", columnStrList.ToArray());
-                    columnsSql.Append(columnStr);
-                }
+                columnsSql.Append(String.Join(",", columns));
             }
             return columnsSql;
         }
