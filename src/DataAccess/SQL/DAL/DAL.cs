@@ -1194,7 +1194,6 @@ namespace Framework.SQL
         }
         protected void Add_Base_Bulk(IEnumerable<T> entities, string tableName, bool isIdIgnore = true)
         {
-            List<int> retvals = new List<int>();
             PropertyInfo[] properties = EntityProperties.GetPropertiesFromType(typeof(T));
             object val;
             Type type;
