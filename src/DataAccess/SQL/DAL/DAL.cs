@@ -654,7 +654,6 @@ namespace Framework.SQL
 
         private static ConcurrentDictionary<string, ICollection<string>> schemaColumns = new ConcurrentDictionary<string, ICollection<string>>();//多线程同时填充缓存
         private static Hashtable BizNameAndPhisicalName = new Hashtable();
-        private static int IdentityNumber = 0;
         private static int maxParameters = 2098;//SQL Server 一次最多2100个参数，sp_executesql自身占两个
 
         /// <summary>
@@ -775,7 +774,6 @@ namespace Framework.SQL
                             }
                             else
                             {
-                                DAL<T>.IdentityNumber += 1;
                                 string suffix2 = Guid.NewGuid().ToString("N");
                                 columnsSql.Append(TranslateToDBColumn(column.Name) + "=@" + column.Name + suffix2);
                                 parameters.Add(new SqlParameter("@" + column.Name + suffix2, val) { Value = val == null ? DBNull.Value : val });
