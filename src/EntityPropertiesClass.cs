@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using System.Collections.Generic;
 using System.Collections.Concurrent;
 
 using Framework;
